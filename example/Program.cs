@@ -9,7 +9,7 @@ using UnityEngine;
 
 public static class Host
 {
-    public const string Usage = "actions: island X Z R | rock X Z R | helm | leave | equip NAME | unequip | map | close | cursor X Z | pin X Z | key | steer | open chat|console|textinput|menu|pinname | shut ... | wait S";
+    private const string Usage = "actions: island X Z R | rock X Z R | helm | leave | equip NAME | unequip | map | close | cursor X Z | pin X Z | key | steer | open chat|console|textinput|menu|pinname | shut ... | wait S";
 
     public static Ship Ship;
     private static readonly List<GameObject> made = new List<GameObject>();

@@ -25,6 +25,8 @@ public abstract class GameTest : IDisposable
 
     static GameTest()
     {
+        // The test runner holds pool threads too; route planning must not wait for the pool to grow.
+        System.Threading.ThreadPool.SetMinThreads(8, 8);
         Directory.CreateDirectory("BepInEx/config");
         File.WriteAllText("BepInEx/config/telronex.autosail.cfg", "[Route]\nPinSnapRadius = 9000\n");
         StringWriter load = new StringWriter();
@@ -73,7 +75,7 @@ public abstract class GameTest : IDisposable
     {
         int routes = Count("message: Route set");
         Do("helm", "equip TailwindBelt", "map", "cursor " + x + " " + z, "key");
-        return Until("message: Route set", 5f, routes + 1);
+        return Until("message: Route set", 20f, routes + 1);
     }
 
     protected static float DistanceTo(float x, float z) => Vector2.Distance(new Vector2(Host.Ship.transform.position.x, Host.Ship.transform.position.z), new Vector2(x, z));
@@ -98,7 +100,7 @@ public class JobTests : GameTest
         Assert.True(Sail(0f, 600f), Out);
         Assert.False(Minimap.IsOpen());
         Do("map", "cursor 500 300", "key");
-        Assert.True(Until("message: Route set.", 5f, 2), Out);
+        Assert.True(Until("message: Route set.", 20f, 2), Out);
         Do("key");
         Assert.Contains("message: Autopilot off.", Out);
         Do("key");
@@ -194,7 +196,7 @@ public class JobTests : GameTest
     {
         Do("helm", "equip TailwindBelt", "map", "cursor 0 800", "key", "wait 0");
         Assert.Contains("status: Autosail: planning route...", Out);
-        Assert.True(Until("message: Route set.", 5f), Out);
+        Assert.True(Until("message: Route set.", 20f), Out);
         Do("wait 5");
         Assert.Matches(@"status: Autosail  \d+ m to go  ETA \d+:\d\d  \(H to stop\)\n", Out);
         Assert.Equal(2, GUI.labels.Count);
@@ -263,7 +265,7 @@ public class RuleTests : GameTest
     public void RefusesWithNoDeepWaterNearTheShip()
     {
         Do("island 0 0 1200", "helm", "equip TailwindBelt", "map", "cursor 0 2000", "key");
-        Assert.True(Until("message: No deep water near the ship.", 5f), Out);
+        Assert.True(Until("message: No deep water near the ship.", 20f), Out);
         Assert.DoesNotContain("Route set", Out);
     }
 

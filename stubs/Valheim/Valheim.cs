@@ -201,7 +201,7 @@ public class Ship : MonoBehaviour
         ApplyControlls(p != null && p.GetControlledShip() == this ? p.m_moveDir : Vector3.zero);
 
         float speed = LeverSpeed[lever];
-        float turn = rudder * TurnRate * speed;
+        float turn = rudder * TurnRate * Mathf.Abs(speed);
         heading += turn * Time.deltaTime;
         transform.rotation = Quaternion.AngleAxis(heading, Vector3.up);
 
