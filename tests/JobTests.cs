@@ -29,15 +29,18 @@ public abstract class GameTest : IDisposable
         System.Threading.ThreadPool.SetMinThreads(8, 8);
         Directory.CreateDirectory("BepInEx/config");
         File.WriteAllText("BepInEx/config/telronex.autosail.cfg", "[Route]\nPinSnapRadius = 9000\n");
+        TextWriter console = System.Console.Out;
         StringWriter load = new StringWriter();
         System.Console.SetOut(load);
         Host.World();
         Host.Load();
+        System.Console.SetOut(console);
         LoadLog = load.ToString();
     }
 
     protected GameTest()
     {
+        // With no local player the pilot lets go of the last test's ship; no destination is left over.
         Player.m_localPlayer = null;
         PlayerLoop.Step();
         typeof(Pilot).GetField("lastDestination", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
