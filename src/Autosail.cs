@@ -22,6 +22,8 @@ namespace IxmeTec
         private static Vector3? lastDestination;
 
         private static volatile PlanResult planResult;
+        private static int planId;          // counts Begin calls; only the latest worker's result is taken
+        private static readonly object PlanLock = new object();
         private static bool planning;
         private static float startedAt;
         private static float lastSpeedStep;
@@ -248,7 +250,11 @@ namespace IxmeTec
             lastDestination = dest;
             Active = true;
             planning = true;
-            planResult = null;
+            lock (PlanLock)
+            {
+                planId++;
+                planResult = null;
+            }
             path = null;
             index = 0;
             startedAt = Time.time;
@@ -288,15 +294,24 @@ namespace IxmeTec
             Say(replan ? "Replanning route..." : "Planning route...");
 
             // The search only samples terrain heights, so it runs off the main thread.
+            int id = planId;
             ThreadPool.QueueUserWorkItem(delegate
             {
+                PlanResult result;
                 try
                 {
-                    planResult = Planner.Plan(cfg);
+                    result = Planner.Plan(cfg);
                 }
                 catch (Exception e)
                 {
-                    planResult = new PlanResult { Error = "Route planning failed: " + e.Message };
+                    result = new PlanResult { Error = "Route planning failed: " + e.Message };
+                }
+                lock (PlanLock)
+                {
+                    if (id == planId)
+                    {
+                        planResult = result;
+                    }
                 }
             });
         }

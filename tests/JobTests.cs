@@ -111,6 +111,11 @@ public class JobTests : GameTest
         Assert.True(Until("message: Arrived.", 120f), Out);
         Assert.InRange(DistanceTo(500f, 300f), 0f, 50f);
         Assert.Contains("Autosail key pressed: map open=False, at helm=True, favor=True, blocked=no, active=False", Out);
+
+        // A second spot chosen while the first route is still being planned replaces it.
+        Do("island 3500 0 1500", "island -5000 300 4000", "map", "cursor 6000 0", "key", "map", "cursor -9700 300", "key");
+        Assert.True(Until("message: Route set", 20f, 4), Out);
+        Assert.DoesNotContain("nearest water", Out);
     }
 
     [Fact]
