@@ -1067,7 +1067,7 @@ namespace IxmeTec
             {
                 float dx = Math.Abs(ax - bx);
                 float dz = Math.Abs(az - bz);
-                return (Math.Max(dx, dz) + 0.4142f * Math.Min(dx, dz)) * scale / (scale != 1f ? 1f : 1f);
+                return (Math.Max(dx, dz) + 0.4142f * Math.Min(dx, dz)) * scale;
             }
 
             class Ctx
