@@ -449,7 +449,7 @@ namespace IxmeTec
             Vector3 dir = Quaternion.AngleAxis(avoidAngle, Vector3.up) * want;
 
             float err = Vector3.SignedAngle(fwd, dir, Vector3.up);
-            float yaw = ship.transform.GetComponent<Rigidbody>() != null ? ship.transform.GetComponent<Rigidbody>().angularVelocity.y * Mathf.Rad2Deg : 0f;
+            float yaw = rb != null ? rb.angularVelocity.y * Mathf.Rad2Deg : 0f;
             float rudder = Mathf.Clamp(err / Plugin.SteerRange.Value - Plugin.Damping.Value * yaw, -1f, 1f);
             if (Plugin.InvertRudder.Value)
             {
