@@ -912,8 +912,8 @@ namespace IxmeTec
                     return new PlanResult { Error = "No deep water near the ship." };
                 }
                 int gx, gz;
-                bool landHit = Nearest(c, cfg.Dest, 70, out gx, out gz);
-                if (!landHit)
+                bool waterNearGoal = Nearest(c, cfg.Dest, 70, out gx, out gz);
+                if (!waterNearGoal)
                 {
                     gx = Idx(c, cfg.Dest.x);
                     gz = Idx(c, cfg.Dest.z);
