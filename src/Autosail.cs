@@ -887,8 +887,7 @@ namespace IxmeTec
                                 continue;
                             }
                             Vector3 p2 = Center(c, ix + dx, iz + dz);
-                            float d = (p2.x - p.x) * (p2.x - p.x) + (p2.z - p.z) * (p2.z - p.z);
-                            d = Mathf.Sqrt(d);
+                            float d = Mathf.Sqrt((p2.x - p.x) * (p2.x - p.x) + (p2.z - p.z) * (p2.z - p.z));
                             if (d < best)
                             {
                                 best = d;
@@ -1058,9 +1057,7 @@ namespace IxmeTec
                     smooth.Add(pts[pts.Count - 1]);
                 }
 
-                Vector3 endPoint = smooth[smooth.Count - 1];
-
-                return new PlanResult { Path = smooth, End = endPoint };
+                return new PlanResult { Path = smooth, End = smooth[smooth.Count - 1] };
             }
 
             static float Heur(int ax, int az, int bx, int bz, float scale)
